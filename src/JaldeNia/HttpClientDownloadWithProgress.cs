@@ -161,7 +161,7 @@ namespace JaldeNia
         Logger.Debug("С DNS провайдера не вышло, используем 8.8.8.8/8.8.4.4");
         try
         {
-          var dnsServers = new IPAddress[] { IPAddress.Parse("8.8.8.8"), IPAddress.Parse("8.8.4.4") };
+          var dnsServers = System.Configuration.ConfigurationManager.AppSettings["FallbackDnsServers"].Split(',').Select(IPAddress.Parse).ToArray();
           IDnsQuery dnsClient = new LookupClient(dnsServers);
           records = dnsClient.Query(_downloadHost, QueryType.A, QueryClass.IN).Answers.
           ARecords().

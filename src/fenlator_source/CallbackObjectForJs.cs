@@ -71,7 +71,7 @@ namespace JaldeNia
             if (game_file_data_from_serversToDownload.IsEmpty)
             {
                 Logger.Debug("Nothing to download");
-                Games.Status(gameType, Games.GameStatus.downloaded);
+                Games.Status(gameType, Games.GameStatus.readytoplay);
                 return;
             }
             Games.Status(gameType, Games.GameStatus.downloading);
@@ -88,7 +88,7 @@ namespace JaldeNia
             var spacetoinstall = ((total_size[gameType] / 1024) / 1024) + 500; //Mb
             if (diskspacefree <= spacetoinstall)
             {
-                Games.Status(gameType, Games.GameStatus.liked_to_update);
+                Games.Status(gameType, Games.GameStatus.needupdate);
                 Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
                   "Недостаточно места на диске. Освободите пожалуйста не менее " + (spacetoinstall > 1024 ? ((double)spacetoinstall / 1024).ToString() + "GB" : spacetoinstall.ToString() + "MB") + " на диске для игры" +
                   "')");
@@ -115,7 +115,7 @@ namespace JaldeNia
                     catch (IOException ex)
                     {
                         Logger.Exception(MethodBase.GetCurrentMethod(), ex);
-                        if (Settings.Instance().Lang == Settings.AppSettingsLang.ru)
+                        if (Settings.Instance().Lang == Settings.Language.ru)
                             Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
                             "Нет доступа к файлу " + filePathDestination.Replace("\\", "\\\\") +
                             ", закройте пожалуйста клиент игры, попробуйте завершить вручную все процессы клиента игры или перезагрузите ваш компьютер. " +
@@ -193,7 +193,7 @@ namespace JaldeNia
 
 
                 client = new HttpClientDownloadWithProgress(downloadUrl, destinationFilePath);
-                client.ProgressChanged += (totalFileSize, totalBytesDownloaded, progressPercentage) =>
+                client.ProgressChanged += (long totalFileSize, long totalBytesDownloaded, double progressPercentage, ref bool isNeedToAbort) =>
                 {
                     if (data.already_downloaded <= 0)
                     {
@@ -310,7 +310,7 @@ namespace JaldeNia
             {
                 var gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), gameName, true);
                 ctsDownload?.Cancel();
-                Games.Status(gameType, Games.GameStatus.download_stop);
+                Games.Status(gameType, Games.GameStatus.paused);
             }
             catch (Exception ex)
             {
@@ -325,7 +325,7 @@ namespace JaldeNia
                 var gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), gameName, true);
                 total_size[gameType] = 0L;
                 processed_size[gameType] = 0L;
-                Games.Status(gameType, Games.GameStatus.liked_to_update);
+                Games.Status(gameType, Games.GameStatus.needupdate);
             }
             catch (Exception ex)
             {
@@ -442,22 +442,22 @@ namespace JaldeNia
                     DirectoryInfo d = new DirectoryInfo(Games.GamePath(gameType));
                     if (d.GetFiles().Length + d.GetDirectories().Length > 0)
                     {
-                        Games.Status(gameType, Games.GameStatus.liked_to_update);
+                        Games.Status(gameType, Games.GameStatus.needupdate);
                     }
                     else
                     {
-                        Games.Status(gameType, Games.GameStatus.none);
+                        Games.Status(gameType, Games.GameStatus.needinstall);
                     }
                 }
                 else
                 {
-                    Games.Status(gameType, Games.GameStatus.downloaded);
+                    Games.Status(gameType, Games.GameStatus.readytoplay);
                 }
             }
             catch (Exception ex)
             {
                 JaldeNia.Logger.Exception(MethodBase.GetCurrentMethod(), ex);
-                Games.Status(gameType, Games.GameStatus.none);
+                Games.Status(gameType, Games.GameStatus.needinstall);
             }
         }
         public void changePassword(string password_old, string password_new, string paswword_confirm, string pin, string callback_function)

@@ -226,7 +226,7 @@ namespace JaldeNia
 
                         removeEmptyDirs(Games.GamePath(gameType));
 
-                        Games.Status(gameType, Games.GameStatus.Waiting_download);
+                        Games.Status(gameType, Games.GameStatus.needinstall);
                         Games.GamePath(gameType, null);
 
                         Form1.chromeBrowser.ExecuteScriptAsync(callback_function_done + "('done')");
@@ -239,7 +239,7 @@ namespace JaldeNia
 
                 thread.Start();
 
-                Games.Status(gameType, Games.GameStatus.Deleting);
+                Games.Status(gameType, Games.GameStatus.deleting);
             } catch (Exception e)
             {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);

@@ -167,10 +167,6 @@ namespace JaldeNia {
 
         private FrontendAPI.get_game_load_percent get_game_load_percent = new FrontendAPI.get_game_load_percent() { time_left = "00:00:00" };
 
-        private static string ToJsStringLiteral(string value) {
-            return JsonConvert.SerializeObject(value ?? "", new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml | StringEscapeHandling.EscapeNonAscii });
-        }
-
         public CallbackObjectForJs(Form1 form) {
             Logger.Method(System.Reflection.MethodBase.GetCurrentMethod());
             _form = form;
@@ -195,7 +191,7 @@ namespace JaldeNia {
                 Thread myThread = new Thread(delegate () {
                     try {
                         if (!System.IO.Directory.Exists(Games.GamePath(gameType))) {
-                            Games.Status(gameType, Games.GameStatus.unknown);
+                            Games.Status(gameType, Games.GameStatus.needinstall);
                             return;
                         }
                         GameStatus oldStatus = Games.Status(gameType);

@@ -1,0 +1,9 @@
+namespace fenlator
+{
+    public enum GameCheckMode
+    {
+        Full,
+        Fast,
+        VeryFast,
+    }
+}

@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds the launcher, its stand-ins and its tests, then runs the tests under Mono and Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build Launcher.slnx -nologo -v q
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+home=$(mktemp -d) # the tests' own registry and temp files
+HOME=$home TMPDIR=$home MONO_IOMAP=all xvfb-run -a mono "$runner" \
+  tests/Launcher.Tests/bin/Debug/net48/Launcher.Tests.dll -parallel none -noshadow "$@"
