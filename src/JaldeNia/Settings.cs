@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -54,7 +55,7 @@ namespace JaldeNia
 
         public string SessionId { get => Get(""); set => Set(value); }
         public string GA { get => Get(""); set => Set(value); }
-        public string DefaultInstallPath { get => Get(AppDomain.CurrentDomain.BaseDirectory + "Games\\"); set => Set(value); }
+        public string DefaultInstallPath { get => Get(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Games") + "\\"); set => Set(value); }
         public string UserAccountActivation { get => Get(""); set => Set(value); }
         public string SelectedProxy { get => Get(""); set => Set(value); }
         public string NotificationUniqueIds { get => Get(""); set => Set(value); }

@@ -50,7 +50,7 @@ namespace JaldeNia
 						request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
 
 
-						String api_response = serverRequest.makeApiRequest(request, "authorization");
+						String api_response = serverRequest.makeApiRequest(request, "");
 						//чистим от одинарных кавычек
 						api_response = api_response.Replace("'", "");
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -18,10 +20,19 @@ namespace Launcher.Tests
     public class LauncherFixture : IDisposable
     {
         private readonly LineWriter output = new LineWriter();
+        private Process server;
         public Form1 Form { get; private set; }
+
+        // the folder that the server stand-in answers from
+        public readonly string ServerData = TempFolder();
 
         public LauncherFixture()
         {
+            var cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache");
+            if (Directory.Exists(cache))
+                Directory.Delete(cache, true);
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data_inf.bin"));
+            StartServer();
             Console.SetOut(output);
             var shown = new ManualResetEventSlim();
             var thread = new Thread(() =>
@@ -40,6 +51,50 @@ namespace Launcher.Tests
         public string Call(params object[] call)
         {
             return Form1.chromeBrowser.Call(JsonConvert.SerializeObject(call));
+        }
+
+        // the file that the server stand-in answers to a request for path
+        public void Serve(string path, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ServerData + path));
+            File.WriteAllText(ServerData + path, content);
+        }
+
+        public void StartServer()
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..",
+                "stubs", "LauncherServer", "bin", "Debug", "net48", "LauncherServer.exe");
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + ServerData + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            server.OutputDataReceived += (sender, e) => { };
+            server.BeginOutputReadLine();
+            for (var tries = 0; ; tries++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", 80).Close();
+                    return;
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        public void StopServer()
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+
+        // a line the launcher printed, once it has printed it
+        public string Printed(string prefix, int seconds = 30)
+        {
+            return output.Take(prefix, seconds);
         }
 
         // the script that calls callback, once the launcher has run it
@@ -82,6 +137,7 @@ namespace Launcher.Tests
 
         public void Dispose()
         {
+            StopServer();
             Form.Invoke(new Action(() => Application.ExitThread()));
         }
 
