@@ -44,7 +44,10 @@ namespace JaldeNia
             Logger.Method(MethodBase.GetCurrentMethod(), url);
             try
             {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                // Mono can't hand a link or a file to the desktop's opener: it is called by name there
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + (File.Exists(url) ? Path.GetFullPath(url) : url) + "\"")
+                    : new ProcessStartInfo(url) { UseShellExecute = true });
                 return "success";
             }
             catch (Exception ex)

@@ -26,8 +26,15 @@ namespace Launcher.Tests
         // the folder that the server stand-in answers from
         public readonly string ServerData = TempFolder();
 
+        // what the system's opener (xdg-open) was handed, one line a call
+        public readonly string Opened = TempFolder() + "opened.txt";
+
         public LauncherFixture()
         {
+            var bin = TempFolder();
+            File.WriteAllText(bin + "xdg-open", "#!/bin/sh\necho \"$1\" >> '" + Opened + "'\n");
+            Process.Start("chmod", "+x " + bin + "xdg-open").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
             var cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache");
             if (Directory.Exists(cache))
                 Directory.Delete(cache, true);
@@ -109,6 +116,14 @@ namespace Launcher.Tests
             var literal = script.Substring(script.IndexOf('(') + 1);
             literal = literal.Substring(1, literal.LastIndexOf(')') - 2);
             return JToken.Parse(Regex.Unescape(literal));
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            for (var until = DateTime.Now.AddSeconds(seconds); !condition(); Thread.Sleep(100))
+            {
+                Assert.True(DateTime.Now < until, "waited in vain");
+            }
         }
 
         public static void ResetSingleton(Type type)

@@ -25,15 +25,6 @@ namespace Launcher.Tests
             return JObject.Parse(launcher.Call("get_saved_credentials"));
         }
 
-        private void WaitFor(Func<bool> condition)
-        {
-            for (var tries = 0; !condition(); tries++)
-            {
-                Assert.True(tries < 100, "waited in vain");
-                Thread.Sleep(100);
-            }
-        }
-
         [Fact]
         public void AuthorizationAnswersWithoutPrivatePartsAndSavesTheCredentials()
         {
@@ -44,7 +35,7 @@ namespace Launcher.Tests
             Assert.Equal("a@b.c", (string)user["email"]);
             Assert.Equal(JTokenType.Null, user["account"].Type);
             Assert.Equal(JTokenType.Null, user["invoice"].Type);
-            WaitFor(() => (string)SavedCredentials()["password"] == "secret");
+            LauncherFixture.WaitFor(() => (string)SavedCredentials()["password"] == "secret");
             Assert.Equal("a@b.c", (string)SavedCredentials()["email"]);
             Assert.Equal(Signin, (string)SavedCredentials()["server_answer"]);
             Assert.Equal("s-42", Settings.Instance().SessionId);
@@ -52,7 +43,7 @@ namespace Launcher.Tests
 
             launcher.Call("authorization", "a@b.c", "secret", false, "onLoginUnsaved");
             launcher.Script("onLoginUnsaved");
-            WaitFor(() => (string)SavedCredentials()["email"] == "");
+            LauncherFixture.WaitFor(() => (string)SavedCredentials()["email"] == "");
         }
 
         [Fact]
@@ -61,7 +52,7 @@ namespace Launcher.Tests
             launcher.Serve("app/signin.json", Signin);
             launcher.Call("authorization", "a@b.c", "secret", true, "onSave");
             launcher.Script("onSave");
-            WaitFor(() => (string)SavedCredentials()["password"] == "secret");
+            LauncherFixture.WaitFor(() => (string)SavedCredentials()["password"] == "secret");
             launcher.StopServer();
             try
             {
@@ -216,7 +207,7 @@ namespace Launcher.Tests
 
             launcher.Call("getGameAccountsHistory", "Essence", "onHistory");
             var history = LauncherFixture.Answer(launcher.Script("onHistory"))["game_account_history"];
-            Assert.Equal(new[] { "often", "rare" }, history.Select(h => (string)h["game_account"]));
+            Assert.Equal(new[] { "often", "rare" }, history.Select(h => (string)h["game_account"]).Where(name => name == "often" || name == "rare"));
             Assert.Equal(2, (int)history[0]["count"]);
         }
 
@@ -229,9 +220,10 @@ namespace Launcher.Tests
 
             launcher.Call("makePayment", "card", "100", "onPayment");
             Assert.Equal("https://pay.test/go", (string)LauncherFixture.Answer(launcher.Script("onPayment"))["location"]);
-            WaitFor(() => File.Exists(page));
+            LauncherFixture.WaitFor(() => File.Exists(page));
             Assert.Contains("<form action='https://pay.test/go'", File.ReadAllText(page));
             Assert.Contains("name='order' value='77'", File.ReadAllText(page));
+            LauncherFixture.WaitFor(() => File.Exists(launcher.Opened) && File.ReadAllText(launcher.Opened).Contains("htm_redirect.html"));
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace JaldeNia
                         Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @"\temp\");
                         File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html", html);
 
-                        Process.Start(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html");
+                        userFunctions.openLink(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html");
                     } else
                     {
                         var html = "<html><head><title>Redirecting...</title></head><body>";
@@ -79,7 +79,7 @@ namespace JaldeNia
                         Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @"\temp\");
                         File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html", html);
 
-                        Process.Start(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html");
+                        userFunctions.openLink(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html");
                     }
                     
                 } catch (Exception e)

@@ -389,7 +389,8 @@ namespace JaldeNia
             }
             try
             {
-                process.StartInfo.WorkingDirectory = GamePath(game);
+                process.StartInfo.FileName = System.IO.Path.GetFullPath(process.StartInfo.FileName);
+                process.StartInfo.WorkingDirectory = System.IO.Path.GetFullPath(GamePath(game));
 
                 if (!account.Equals(""))
                 {
