@@ -156,6 +156,12 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void AGameWithoutItsOwnContentBlockGetsTheDefault()
+        {
+            Assert.Equal("<div class=\"game-content\"></div>", launcher.Call("getGameContentBlock", "Essence").Trim());
+        }
+
+        [Fact]
         public void MasterAccountIsTheOneLoggedIn()
         {
             Form1.master_account_email = "master@b.c";
