@@ -130,7 +130,8 @@ namespace Launcher.Tests
             Assert.Equal(Zipped, File.ReadAllText(Path.Combine(folder, "system", "l2.ini")));
             Assert.Equal(ServerTime, new DateTimeOffset(File.GetLastWriteTimeUtc(folder + "readme.txt")).ToUnixTimeSeconds());
             Assert.False(Directory.Exists(folder + "temp"));
-            Assert.Contains("\"bytes_total\":", launcher.Printed("script: setDownloadDataAmount("));
+            var total = 13 + new FileInfo(launcher.ServerData + "files/l2rOld/system/l2.ini.zip").Length;
+            launcher.Printed("script: setDownloadDataAmount('{\"percent\":100.0,\"bytes_downloaded\":" + total + ",\"bytes_total\":" + total + ",");
         }
 
         [Fact]

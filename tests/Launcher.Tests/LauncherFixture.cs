@@ -52,6 +52,7 @@ namespace Launcher.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "the launcher's window did not open");
+            Assert.Equal("load: localfolder://testlauncher/auth.html", Printed("load: "));
         }
 
         // a call as a page makes it: the method's name and its arguments
