@@ -256,12 +256,13 @@ namespace Launcher.Tests
         {
             var system = GameClient("l2rOld");
             launcher.Call("setGameStartAction", "minimizeandtray");
+            launcher.Call("setCommandLineArgs", "l2rOld", "-windowed");
             var runs = GameAccountHistories.Instance().getAll(Games.GameType.l2rOld).Where(h => h.GameAccount == "hero").Sum(h => h.RunGameCount);
 
             launcher.Call("startGame", "l2rOld", "hero", "pw", "proxy-1");
             LauncherFixture.WaitFor(() => File.Exists(system + "args.txt"));
             LauncherFixture.WaitFor(() => !launcher.Form.ShowInTaskbar);
-            Assert.Equal("account=hero password=pw proxy=proxy-1", File.ReadAllText(system + "args.txt").Trim());
+            Assert.Equal("-windowed account=hero password=pw proxy=proxy-1", File.ReadAllText(system + "args.txt").Trim());
             Assert.Equal(runs + 1, GameAccountHistories.Instance().getAll(Games.GameType.l2rOld).Single(h => h.GameAccount == "hero").RunGameCount);
             launcher.Form.Form1ShowInTaskbar = true;
             launcher.Call("setGameStartAction", "minimize");
@@ -284,6 +285,7 @@ namespace Launcher.Tests
         {
             var system = GameClient("RemasteredNew");
             launcher.Serve("app/get_account_password.json", "{\"password\":\"auto_add\"}");
+            launcher.Call("setCommandLineArgs", "RemasteredNew", "");
 
             launcher.Call("startGame", "RemasteredNew", "o'ld", "");
             Assert.Equal("script: changeTransferedAccountPassword('o\\'ld')", launcher.Script("changeTransferedAccountPassword"));

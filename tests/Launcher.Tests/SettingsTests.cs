@@ -89,7 +89,13 @@ namespace Launcher.Tests
             launcher.Call("setCommandLineArgs", "RemasteredNew", "-windowed");
             launcher.Call("setIsAutoUpdate", "RemasteredNew", true);
             launcher.Call("setGameVersion", "RemasteredNew", 42);
+            Games.Status(Games.GameType.RemasteredNew, Games.GameStatus.readytoplay);
+            Games.Status(Games.GameType.l2rOld, Games.GameStatus.needinstall);
+            launcher.Call("setGamePath", "l2rOld", "/games/old");
             LauncherFixture.ReloadGames();
+
+            // a game that was never installed comes back with its defaults
+            Assert.Equal("null", launcher.Call("getGamePath", "l2rOld"));
 
             Assert.Equal("/games/remastered\\", launcher.Call("getGamePath", "RemasteredNew"));
             Assert.Equal("-windowed", launcher.Call("getCommandLineArgs", "RemasteredNew"));
@@ -105,6 +111,7 @@ namespace Launcher.Tests
             Assert.Equal("true", launcher.Call("addLocalGameAccount", "Essence", "bob", "pw", "main"));
             Assert.Equal("false", launcher.Call("addLocalGameAccount", "Essence", "bob", "other", "second"));
             Assert.Equal("true", launcher.Call("addLocalGameAccount", "Essence", "ann", "pw2", ""));
+            Games.Status(Games.GameType.Essence, Games.GameStatus.readytoplay);
             LauncherFixture.ReloadGames();
 
             var accounts = JArray.Parse(launcher.Call("getLocalGameAccounts", "Essence"));

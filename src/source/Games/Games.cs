@@ -332,6 +332,12 @@ namespace JaldeNia
                         var regGames = JObject.Parse(rkSoftware.GetValue("games").ToString()).ToObject<Dictionary<GameType, GameSettings>>();
 
                         // checking could become a problem at this place in case the app crashed
+                        regGames.Keys.ToList().ForEach(key =>
+                        {
+                            if (GameStatus.needinstall == regGames[key].Status)
+                                regGames.Remove(key); // needinstall from config is default status
+                        });
+
                         foreach (var item in regGames
                             .Where(x => GameStatus.checking == x.Value.Status)
                             .ToArray())
@@ -391,6 +397,7 @@ namespace JaldeNia
             {
                 process.StartInfo.FileName = System.IO.Path.GetFullPath(process.StartInfo.FileName);
                 process.StartInfo.WorkingDirectory = System.IO.Path.GetFullPath(GamePath(game));
+                process.StartInfo.Arguments = CommandLineArgs(game);
 
                 if (!account.Equals(""))
                 {
