@@ -145,12 +145,12 @@ namespace Launcher.Tests
         }
 
         [Theory]
-        [InlineData("Full", Games.GameStatus.needupdate, Games.GameStatus.needupdate)]
-        [InlineData("Fast", Games.GameStatus.readytoplay, Games.GameStatus.needupdate)]
-        [InlineData("VeryFast", Games.GameStatus.readytoplay, Games.GameStatus.needupdate)]
-        public void CheckModesCompareSizeTimeAndHash(string mode, Games.GameStatus otherBytesSameTime, Games.GameStatus otherBytesOtherTime)
+        [InlineData("Full", Games.GameStatus.needupdate, Games.GameStatus.needupdate, Games.GameStatus.needupdate)]
+        [InlineData("Fast", Games.GameStatus.readytoplay, Games.GameStatus.needupdate, Games.GameStatus.readytoplay)]
+        [InlineData("VeryFast", Games.GameStatus.readytoplay, Games.GameStatus.needupdate, Games.GameStatus.readytoplay)]
+        public void CheckModesCompareSizeTimeAndHash(string mode, Games.GameStatus otherBytesSameTime, Games.GameStatus otherBytesOtherTime, Games.GameStatus exceptedOtherSize)
         {
-            ServeGame("RemasteredNew", "original", false);
+            var files = ServeGame("RemasteredNew", "original", false);
             var folder = GameFolder("RemasteredNew");
             WriteAtServerTime(folder + "readme.txt", "original");
             Assert.Equal(Games.GameStatus.readytoplay, Check("RemasteredNew", mode));
@@ -161,6 +161,11 @@ namespace Launcher.Tests
             Assert.Equal(otherBytesOtherTime, Check("RemasteredNew", mode));
             WriteAtServerTime(folder + "readme.txt", "longer than the original");
             Assert.Equal(Games.GameStatus.needupdate, Check("RemasteredNew", mode));
+
+            // a file the server marks as excepted is left as it is, but by a full check
+            files[0]["is_except"] = "1";
+            launcher.Serve("api/game_update.RemasteredNew.json", new JObject { ["result_json_files_arr"] = files, ["files_for_delete"] = new JArray() }.ToString());
+            Assert.Equal(exceptedOtherSize, Check("RemasteredNew", mode));
         }
 
         [Fact]

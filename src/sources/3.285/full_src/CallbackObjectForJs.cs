@@ -112,7 +112,7 @@ namespace JaldeNia
 									{
 										flag = false;
 									}
-									if (Convert.ToInt64((string)item6.size) != num3)
+									else if (Convert.ToInt64((string)item6.size) != num3)
 									{
 										flag = true;
 										Logger.Debug("fast Не совпадает размер " + text + "\\" + (string)item6.local_name);
@@ -139,7 +139,7 @@ namespace JaldeNia
 									{
 										flag = false;
 									}
-									if (Convert.ToInt64((string)item6.size) != num3)
+									else if (Convert.ToInt64((string)item6.size) != num3)
 									{
 										flag = true;
 										Logger.Debug("Не совпадает размер " + text + "\\" + (string)item6.local_name);
