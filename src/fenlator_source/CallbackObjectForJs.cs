@@ -58,79 +58,80 @@ namespace JaldeNia
             updateDuration = new TimeSpan(0, 0, 10);
             lastSpeedCalculateTime = DateTime.Now;
             lastProcessedSizeForSpeedCalc = 0L;
-            Games.Status(gameType, Games.GameStatus.checking);
-            deleteTempFiles(Games.GamePath(gameType));
-            if (Directory.Exists(Games.GameTempPath(gameType)))
-                Directory.Delete(Games.GameTempPath(gameType), true);
-            DirectoryInfo tmpDFolder = Directory.CreateDirectory(Games.GameTempPath(gameType));
-            ConcurrentQueue<game_file_data_from_server> game_file_data_from_serversToDownload =
-                new ConcurrentQueue<game_file_data_from_server>(
-                    get_files_to_update(
-                        gameType,
-                        fenlator.GameCheckMode.Fast));
-            if (game_file_data_from_serversToDownload.IsEmpty)
-            {
-                Logger.Debug("Nothing to download");
-                Games.Status(gameType, Games.GameStatus.readytoplay);
-                return;
-            }
-            Games.Status(gameType, Games.GameStatus.downloading);
-            
-            Logger.Debug("Число файлов для закачки, " + gameType.ToString() + ". " + game_file_data_from_serversToDownload.Count.ToString());
-            total_size[gameType] = 0L;
-            processed_size[gameType] = 0L;
-            foreach (game_file_data_from_server data in game_file_data_from_serversToDownload)
-            {
-                total_size[gameType] += data.zip_size;
-            }
-            var diskspacefree = userFunctions.get_free_space(Games.GamePath(gameType));
-            var memoryspacefree = userFunctions.get_free_space(AppDomain.CurrentDomain.BaseDirectory);
-            var spacetoinstall = ((total_size[gameType] / 1024) / 1024) + 500; //Mb
-            if (diskspacefree <= spacetoinstall)
-            {
-                Games.Status(gameType, Games.GameStatus.needupdate);
-                Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
-                  "Недостаточно места на диске. Освободите пожалуйста не менее " + (spacetoinstall > 1024 ? ((double)spacetoinstall / 1024).ToString() + "GB" : spacetoinstall.ToString() + "MB") + " на диске для игры" +
-                  "')");
-                return;
-            }
-
-            fenlator.ScreenSaverDisabler.prevent_screensaver(true);
-            Games.Status(gameType, Games.GameStatus.downloading);
-            Form1.chromeBrowser.ExecuteScriptAsync("setDownloadDataAmount('" + getGameLoadPercent(gameType) + "')");
-            string gamePath = Games.GamePath(gameType);
-            foreach (game_file_data_from_server game_file_data_from_server in game_file_data_from_serversToDownload)
-            {
-                string filePathDestination = gamePath + game_file_data_from_server.local_name;
-                if (File.Exists(filePathDestination))
-                {
-                    try
-                    {
-                        FileInfo fi = new FileInfo(filePathDestination);
-                        using (FileStream fs = fi.Open(FileMode.Open, FileAccess.Read, FileShare.None))
-                        {
-                            fs.Close();
-                        }
-                    }
-                    catch (IOException ex)
-                    {
-                        Logger.Exception(MethodBase.GetCurrentMethod(), ex);
-                        if (Settings.Instance().Lang == Settings.Language.ru)
-                            Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
-                            "Нет доступа к файлу " + filePathDestination.Replace("\\", "\\\\") +
-                            ", закройте пожалуйста клиент игры, попробуйте завершить вручную все процессы клиента игры или перезагрузите ваш компьютер. " +
-                            "')");
-                        else
-                            Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
-                            "File " + filePathDestination.Replace("\\", "\\\\") +
-                            ", is blocked, please close the game client, try to end manually all the processes of the game client or restart your computer. " +
-                            "')");
-                        return;
-                    }
-                }
-            }
             try
             {
+                Games.Status(gameType, Games.GameStatus.checking);
+                deleteTempFiles(Games.GamePath(gameType));
+                if (Directory.Exists(Games.GameTempPath(gameType)))
+                    Directory.Delete(Games.GameTempPath(gameType), true);
+                DirectoryInfo tmpDFolder = Directory.CreateDirectory(Games.GameTempPath(gameType));
+                ConcurrentQueue<game_file_data_from_server> game_file_data_from_serversToDownload =
+                    new ConcurrentQueue<game_file_data_from_server>(
+                        get_files_to_update(
+                            gameType,
+                            fenlator.GameCheckMode.Fast));
+                if (game_file_data_from_serversToDownload.IsEmpty)
+                {
+                    Logger.Debug("Nothing to download");
+                    Games.Status(gameType, Games.GameStatus.readytoplay);
+                    return;
+                }
+                Games.Status(gameType, Games.GameStatus.downloading);
+            
+                Logger.Debug("Число файлов для закачки, " + gameType.ToString() + ". " + game_file_data_from_serversToDownload.Count.ToString());
+                total_size[gameType] = 0L;
+                processed_size[gameType] = 0L;
+                foreach (game_file_data_from_server data in game_file_data_from_serversToDownload)
+                {
+                    total_size[gameType] += data.zip_size;
+                }
+                var diskspacefree = userFunctions.get_free_space(Games.GamePath(gameType));
+                var memoryspacefree = userFunctions.get_free_space(AppDomain.CurrentDomain.BaseDirectory);
+                var spacetoinstall = ((total_size[gameType] / 1024) / 1024) + 500; //Mb
+                if (diskspacefree <= spacetoinstall)
+                {
+                    Games.Status(gameType, Games.GameStatus.needupdate);
+                    Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
+                      "Недостаточно места на диске. Освободите пожалуйста не менее " + (spacetoinstall > 1024 ? ((double)spacetoinstall / 1024).ToString() + "GB" : spacetoinstall.ToString() + "MB") + " на диске для игры" +
+                      "')");
+                    return;
+                }
+
+                fenlator.ScreenSaverDisabler.prevent_screensaver(true);
+                Games.Status(gameType, Games.GameStatus.downloading);
+                Form1.chromeBrowser.ExecuteScriptAsync("setDownloadDataAmount('" + getGameLoadPercent(gameType) + "')");
+                string gamePath = Games.GamePath(gameType);
+                foreach (game_file_data_from_server game_file_data_from_server in game_file_data_from_serversToDownload)
+                {
+                    string filePathDestination = gamePath + game_file_data_from_server.local_name;
+                    if (File.Exists(filePathDestination))
+                    {
+                        try
+                        {
+                            FileInfo fi = new FileInfo(filePathDestination);
+                            using (FileStream fs = fi.Open(FileMode.Open, FileAccess.Read, FileShare.None))
+                            {
+                                fs.Close();
+                            }
+                        }
+                        catch (IOException ex)
+                        {
+                            Logger.Exception(MethodBase.GetCurrentMethod(), ex);
+                            if (Settings.Instance().Lang == Settings.Language.ru)
+                                Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
+                                "Нет доступа к файлу " + filePathDestination.Replace("\\", "\\\\") +
+                                ", закройте пожалуйста клиент игры, попробуйте завершить вручную все процессы клиента игры или перезагрузите ваш компьютер. " +
+                                "')");
+                            else
+                                Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('" +
+                                "File " + filePathDestination.Replace("\\", "\\\\") +
+                                ", is blocked, please close the game client, try to end manually all the processes of the game client or restart your computer. " +
+                                "')");
+                            startGameDownloadAsyncFinallyActions(gameType, tmpDFolder);
+                            return;
+                        }
+                    }
+                }
                 string download_server = serverRequest.get_url_download_server();
                 if (download_server.Equals(""))
                 {
@@ -161,6 +162,8 @@ namespace JaldeNia
             catch (Exception ex)
             {
                 JaldeNia.Logger.Exception(MethodBase.GetCurrentMethod(), ex);
+                start_game_check(gameType, fenlator.GameCheckMode.Fast);
+                startGameDownloadAsyncFinallyActions(gameType, new DirectoryInfo(Games.GameTempPath(gameType)));
             }
         }
 

@@ -196,6 +196,26 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void ADownloadThatCannotStartLeavesTheGameToUpdate()
+        {
+            ServeGame("Essence", "served", false);
+            var folder = GameFolder("Essence");
+            File.WriteAllText(folder + "readme.txt", "a file the game client holds");
+            using (new FileStream(folder + "readme.txt", FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                launcher.Call("startDownload", "Essence");
+                Assert.Contains("readme.txt", launcher.Printed("script: backendModal.showBackendMessage("));
+                LauncherFixture.WaitFor(() => Games.Status(Games.GameType.Essence) == Games.GameStatus.needupdate && launcher.Form.back.Visible);
+            }
+
+            File.WriteAllText(folder + "temp", "a file where the download's temp folder goes");
+            Games.Status(Games.GameType.Essence, Games.GameStatus.downloading);
+            launcher.Form.Invoke(new Action(() => launcher.Form.back.Visible = false));
+            launcher.Call("startDownload", "Essence");
+            LauncherFixture.WaitFor(() => Games.Status(Games.GameType.Essence) == Games.GameStatus.needupdate && launcher.Form.back.Visible);
+        }
+
+        [Fact]
         public void APausedDownloadStaysPaused()
         {
             ServeGame("Essence", "pause me", false);
