@@ -162,7 +162,7 @@ namespace Launcher.Tests
             WriteAtServerTime(folder + "readme.txt", "longer than the original");
             Assert.Equal(Games.GameStatus.needupdate, Check("RemasteredNew", mode));
 
-            // a file the server marks as excepted is left as it is, but by a full check
+            // a file the server marks as excepted is left as it is, except by a full check
             files[0]["is_except"] = "1";
             launcher.Serve("api/game_update.RemasteredNew.json", new JObject { ["result_json_files_arr"] = files, ["files_for_delete"] = new JArray() }.ToString());
             Assert.Equal(exceptedOtherSize, Check("RemasteredNew", mode));
