@@ -23,44 +23,44 @@ namespace JaldeNia
 		private List<game_file_data_from_server> get_files_to_update(Games.GameType gameType, GameCheckMode gameCheckMode)
 		{
 			Logger.Method(MethodBase.GetCurrentMethod(), gameType, gameCheckMode);
-			List<game_file_data_from_server> list = new List<game_file_data_from_server>();
-			int num = 0;
-			string text = Games.GamePath(gameType);
-			JObject val = JObject.FromObject(new serverRequest.list_game_files_request { game = gameType.ToString(), mode = "get_files", hwid = userFunctions.getHardwareUid(), is_release = 0 });
-			string text2 = serverRequest.makeRequest(val.ToString(Newtonsoft.Json.Formatting.None, new Newtonsoft.Json.JsonConverter[0]), serverRequest.get_game_update, gameType + "_list_of_files");
-			if (text2 == "")
+			List<game_file_data_from_server> files = new List<game_file_data_from_server>();
+			int checkedCount = 0;
+			string gamePath = Games.GamePath(gameType);
+			JObject request = JObject.FromObject(new serverRequest.list_game_files_request { game = gameType.ToString(), mode = "get_files", hwid = userFunctions.getHardwareUid(), is_release = 0 });
+			string response = serverRequest.makeRequest(request.ToString(Newtonsoft.Json.Formatting.None), serverRequest.get_game_update, gameType + "_list_of_files");
+			if (response == "")
 			{
 				Logger.Debug("Ошибка при получении списка файлов");
-				return list;
+				return files;
 			}
 			try
 			{
-				JObject val2 = JObject.Parse(text2);
-				if ((string)val2["code"] == "2")
+				JObject json = JObject.Parse(response);
+				if ((string)json["code"] == "2")
 				{
 					Form1.chromeBrowser.ExecuteScriptAsync("showSessionExpiredAlert()");
 				}
-				bool flag = false;
-				int num4 = 0;
-				foreach (dynamic item3 in val2["result_json_files_arr"])
+				bool needUpdate = false;
+				int filesCount = 0;
+				foreach (dynamic file in json["result_json_files_arr"])
 				{
-					num4++;
+					filesCount++;
 				}
-				int num2 = 0;
-				JToken val3 = val2["files_for_delete"];
-				foreach (dynamic item4 in val3)
+				int filesForDeleteCount = 0;
+				JToken filesForDelete = json["files_for_delete"];
+				foreach (dynamic file in filesForDelete)
 				{
-					num2++;
+					filesForDeleteCount++;
 				}
-				Logger.Debug("Игра, " + gameType.ToString() + ", число файлов на удаление " + num2);
-				foreach (dynamic item5 in val3)
+				Logger.Debug("Игра, " + gameType.ToString() + ", число файлов на удаление " + filesForDeleteCount);
+				foreach (dynamic file in filesForDelete)
 				{
 					try
 					{
-						if (IsInsideGameFolder(text, (string)item5.local_name) && (bool)File.Exists(text + "\\" + (string)item5.local_name))
+						if (IsInsideGameFolder(gamePath, (string)file.local_name) && File.Exists(gamePath + "\\" + (string)file.local_name))
 						{
-							Logger.Debug("Игра, " + gameType.ToString() + ", обнаружен файл для удаления " + (string)item5.local_name + ", удаляем");
-							File.Delete(text + "\\" + (string)item5.local_name);
+							Logger.Debug("Игра, " + gameType.ToString() + ", обнаружен файл для удаления " + (string)file.local_name + ", удаляем");
+							File.Delete(gamePath + "\\" + (string)file.local_name);
 						}
 					}
 					catch (Exception ex)
@@ -68,94 +68,94 @@ namespace JaldeNia
 						Logger.Exception(MethodBase.GetCurrentMethod(), ex);
 					}
 				}
-				DateTime now = DateTime.Now;
-				foreach (dynamic item6 in val2["result_json_files_arr"])
+				DateTime lastProgressTime = DateTime.Now;
+				foreach (dynamic file in json["result_json_files_arr"])
 				{
-					num++;
-					flag = false;
+					checkedCount++;
+					needUpdate = false;
 					try
 					{
-						if (!IsInsideGameFolder(text, (string)item6.local_name))
+						if (!IsInsideGameFolder(gamePath, (string)file.local_name))
 						{
 							continue;
 						}
-						if ((bool)File.Exists(text + "\\" + (string)item6.local_name))
+						if (File.Exists(gamePath + "\\" + (string)file.local_name))
 						{
-							long num3 = new FileInfo(text + "\\" + (string)item6.local_name).Length;
+							long sizeOnDisk = new FileInfo(gamePath + "\\" + (string)file.local_name).Length;
 							switch (gameCheckMode)
 							{
 								case GameCheckMode.Full:
-									if (Convert.ToInt64((string)item6.size) != num3)
+									if (Convert.ToInt64((string)file.size) != sizeOnDisk)
 									{
-										flag = true;
-										Logger.Debug("full Не совпадает размер" + text + "\\" + (string)item6.local_name + ", file_size_from_disk=" + num3 + ", file_size_from_server=" + (string)item6.size);
+										needUpdate = true;
+										Logger.Debug("full Не совпадает размер" + gamePath + "\\" + (string)file.local_name + ", file_size_from_disk=" + sizeOnDisk + ", file_size_from_server=" + (string)file.size);
 									}
-									else if ((string)CryptoAndCodecs.ComputeMD5Checksum(text + "\\" + (string)item6.local_name) != (string)item6.md5_hash)
+									else if (CryptoAndCodecs.ComputeMD5Checksum(gamePath + "\\" + (string)file.local_name) != (string)file.md5_hash)
 									{
-										flag = true;
-										Logger.Debug("full Не совпадает хэш " + text + "\\" + (string)item6.local_name);
+										needUpdate = true;
+										Logger.Debug("full Не совпадает хэш " + gamePath + "\\" + (string)file.local_name);
 									}
 									else
 									{
 										try
 										{
-											File.SetLastWriteTime(text + "\\" + item6.local_name.ToString(), userFunctions.UnixTimeStampToDateTime(double.Parse(item6.file_time_last_writed.ToString())));
+											File.SetLastWriteTime(gamePath + "\\" + file.local_name.ToString(), userFunctions.UnixTimeStampToDateTime(double.Parse(file.file_time_last_writed.ToString())));
 										}
-										catch (Exception ex4)
+										catch (Exception ex)
 										{
-											Logger.Exception(MethodBase.GetCurrentMethod(), ex4);
+											Logger.Exception(MethodBase.GetCurrentMethod(), ex);
 										}
 									}
 									break;
 								case GameCheckMode.Fast:
-									if (item6.is_except == "1")
+									if (file.is_except == "1")
 									{
-										flag = false;
+										needUpdate = false;
 									}
-									else if (Convert.ToInt64((string)item6.size) != num3)
+									else if (Convert.ToInt64((string)file.size) != sizeOnDisk)
 									{
-										flag = true;
-										Logger.Debug("fast Не совпадает размер " + text + "\\" + (string)item6.local_name);
+										needUpdate = true;
+										Logger.Debug("fast Не совпадает размер " + gamePath + "\\" + (string)file.local_name);
 									}
 									else
 									{
-										string result = ((DateTimeOffset)File.GetLastWriteTime(text + "\\" + (string)item6.local_name)).ToUnixTimeSeconds().ToString();
-										string text3 = (string)item6.file_time_last_writed;
-										if (!result.Equals(text3) && Math.Abs(int.Parse(text3) - int.Parse(result)) > 3)
+										string lastWriteTime = ((DateTimeOffset)File.GetLastWriteTime(gamePath + "\\" + (string)file.local_name)).ToUnixTimeSeconds().ToString();
+										string serverLastWriteTime = (string)file.file_time_last_writed;
+										if (!lastWriteTime.Equals(serverLastWriteTime) && Math.Abs(int.Parse(serverLastWriteTime) - int.Parse(lastWriteTime)) > 3)
 										{
-											if ((bool)(item6.is_important == 1))
+											if ((bool)(file.is_important == 1))
 											{
-												if ((string)CryptoAndCodecs.ComputeMD5Checksum(text + "\\" + (string)item6.local_name) != (string)item6.md5_hash)
+												if (CryptoAndCodecs.ComputeMD5Checksum(gamePath + "\\" + (string)file.local_name) != (string)file.md5_hash)
 												{
-													flag = true;
-													Logger.Debug("fast Не совпадает хэш " + text + "\\" + (string)item6.local_name);
+													needUpdate = true;
+													Logger.Debug("fast Не совпадает хэш " + gamePath + "\\" + (string)file.local_name);
 												}
 											}
 										}
 									}
 									break;
 								case GameCheckMode.VeryFast:
-									if (item6.is_except == "1")
+									if (file.is_except == "1")
 									{
-										flag = false;
+										needUpdate = false;
 									}
-									else if (Convert.ToInt64((string)item6.size) != num3)
+									else if (Convert.ToInt64((string)file.size) != sizeOnDisk)
 									{
-										flag = true;
-										Logger.Debug("Не совпадает размер " + text + "\\" + (string)item6.local_name);
+										needUpdate = true;
+										Logger.Debug("Не совпадает размер " + gamePath + "\\" + (string)file.local_name);
 									}
 									else
 									{
-										string result2 = ((DateTimeOffset)File.GetLastWriteTime(text + "\\" + (string)item6.local_name)).ToUnixTimeSeconds().ToString();
-										string text4 = (string)item6.file_time_last_writed;
-										if (!result2.Equals(text4) && Math.Abs(int.Parse(text4) - int.Parse(result2)) > 3)
+										string lastWriteTime = ((DateTimeOffset)File.GetLastWriteTime(gamePath + "\\" + (string)file.local_name)).ToUnixTimeSeconds().ToString();
+										string serverLastWriteTime = (string)file.file_time_last_writed;
+										if (!lastWriteTime.Equals(serverLastWriteTime) && Math.Abs(int.Parse(serverLastWriteTime) - int.Parse(lastWriteTime)) > 3)
 										{
-											if ((bool)(item6.is_important == 1))
+											if ((bool)(file.is_important == 1))
 											{
-												if (item6.size < 1048576 && (string)CryptoAndCodecs.ComputeMD5Checksum(text + "\\" + (string)item6.local_name) != (string)item6.md5_hash)
+												if (file.size < 1048576 && CryptoAndCodecs.ComputeMD5Checksum(gamePath + "\\" + (string)file.local_name) != (string)file.md5_hash)
 												{
-													flag = true;
-													Logger.Debug("Не совпадает хэш " + text + "\\" + (string)item6.local_name);
+													needUpdate = true;
+													Logger.Debug("Не совпадает хэш " + gamePath + "\\" + (string)file.local_name);
 												}
 											}
 										}
@@ -165,44 +165,43 @@ namespace JaldeNia
 						}
 						else
 						{
-							flag = true;
-							Logger.Debug(gameCheckMode.ToString() + " Файл не найден в папке " + text + "\\" + (string)item6.local_name);
+							needUpdate = true;
+							Logger.Debug(gameCheckMode.ToString() + " Файл не найден в папке " + gamePath + "\\" + (string)file.local_name);
 						}
-						if (flag)
+						if (needUpdate)
 						{
 							game_file_data_from_server fileData = default(game_file_data_from_server);
-							fileData.type = (string)item6.local_name;
-							fileData.server_name = (string)item6.server_name;
-							fileData.local_name = (string)item6.local_name;
-							fileData.crc = (string)item6.crc;
-							fileData.crc_zip = (string)item6.crc_zip;
-							fileData.is_force = (string)item6.is_force;
-							fileData.size = (long)item6.size;
-							fileData.zip_size = (long)item6.zip_size;
-							fileData.already_downloaded = (long)item6.already_downloaded;
-							fileData.prev_downloaded = (long)item6.prev_downloaded;
-							fileData.file_time_last_writed = (string)item6.file_time_last_writed;
-							fileData.is_important = (int)item6.is_important;
-							game_file_data_from_server newFile = fileData;
-							list.Add(newFile);
+							fileData.type = (string)file.local_name;
+							fileData.server_name = (string)file.server_name;
+							fileData.local_name = (string)file.local_name;
+							fileData.crc = (string)file.crc;
+							fileData.crc_zip = (string)file.crc_zip;
+							fileData.is_force = (string)file.is_force;
+							fileData.size = (long)file.size;
+							fileData.zip_size = (long)file.zip_size;
+							fileData.already_downloaded = (long)file.already_downloaded;
+							fileData.prev_downloaded = (long)file.prev_downloaded;
+							fileData.file_time_last_writed = (string)file.file_time_last_writed;
+							fileData.is_important = (int)file.is_important;
+							files.Add(fileData);
 						}
-						if ((DateTime.Now - now).TotalMilliseconds > 100.0)
+						if ((DateTime.Now - lastProgressTime).TotalMilliseconds > 100.0)
 						{
-							Form1.chromeBrowser.ExecuteScriptAsync("checkPercentChanged('" + gameType.ToString() + "', '" + userFunctions.calculatePercent(num, num4).ToString() + "')");
-							now = DateTime.Now;
+							Form1.chromeBrowser.ExecuteScriptAsync("checkPercentChanged('" + gameType.ToString() + "', '" + userFunctions.calculatePercent(checkedCount, filesCount).ToString() + "')");
+							lastProgressTime = DateTime.Now;
 						}
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						Logger.Exception(MethodBase.GetCurrentMethod(), ex2);
+						Logger.Exception(MethodBase.GetCurrentMethod(), ex);
 					}
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Logger.Exception(MethodBase.GetCurrentMethod(), ex3);
+				Logger.Exception(MethodBase.GetCurrentMethod(), ex);
 			}
-			return list;
+			return files;
 		}
 
 		private static bool IsInsideGameFolder(string folder, string localName)
