@@ -460,7 +460,7 @@ namespace JaldeNia {
             Logger.Method(MethodBase.GetCurrentMethod(), game, value);
 
             try {
-                Games.CommandLineArg((Games.GameType)Enum.Parse(typeof(Games.GameType), game, true), value);
+                Games.CommandLineArgs((Games.GameType)Enum.Parse(typeof(Games.GameType), game, true), value);
             }
             catch (Exception e) {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);

@@ -119,7 +119,7 @@ namespace JaldeNia
             return games[game].CommandLineArgs;
         }
 
-        public static void CommandLineArg(GameType game, string args)
+        public static void CommandLineArgs(GameType game, string args)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), game, args);
             var g = games[game];
