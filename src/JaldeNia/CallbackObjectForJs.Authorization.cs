@@ -61,17 +61,17 @@ namespace JaldeNia
 						}
 						else
 						{
-							dynamic a = Newtonsoft.Json.Linq.JObject.Parse(api_response);
+							dynamic answer = Newtonsoft.Json.Linq.JObject.Parse(api_response);
 							try
 							{
-								dynamic mas = a.user_data;
-								mas.account = null;
-								mas.logs = null;
-								mas.support = null;
-								mas.manager = null;
-								mas.invoice = null;
-								mas.social = null;
-								mas.market = null;
+								dynamic user_data = answer.user_data;
+								user_data.account = null;
+								user_data.logs = null;
+								user_data.support = null;
+								user_data.manager = null;
+								user_data.invoice = null;
+								user_data.social = null;
+								user_data.market = null;
 							}
 							catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
 							{
@@ -82,7 +82,7 @@ namespace JaldeNia
 							Logger.Exception(MethodBase.GetCurrentMethod(), exp);
 						}
 
-							answerToJs = EscapeStringValue(Newtonsoft.Json.Linq.JObject.FromObject(a).ToString(Newtonsoft.Json.Formatting.None));
+							answerToJs = EscapeStringValue(Newtonsoft.Json.Linq.JObject.FromObject(answer).ToString(Newtonsoft.Json.Formatting.None));
 						}
 
 						//отправляем ответ в веб-интерфейс

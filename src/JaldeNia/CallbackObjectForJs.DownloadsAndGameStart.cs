@@ -65,12 +65,12 @@ namespace JaldeNia
                 if (Directory.Exists(Games.GameTempPath(gameType)))
                     Directory.Delete(Games.GameTempPath(gameType), true);
                 DirectoryInfo tmpDFolder = Directory.CreateDirectory(Games.GameTempPath(gameType));
-                ConcurrentQueue<game_file_data_from_server> game_file_data_from_serversToDownload =
+                ConcurrentQueue<game_file_data_from_server> filesToDownload =
                     new ConcurrentQueue<game_file_data_from_server>(
                         get_files_to_update(
                             gameType,
                             fenlator.GameCheckMode.Fast));
-                if (game_file_data_from_serversToDownload.IsEmpty)
+                if (filesToDownload.IsEmpty)
                 {
                     Logger.Debug("Nothing to download");
                     Games.Status(gameType, Games.GameStatus.readytoplay);
@@ -78,10 +78,10 @@ namespace JaldeNia
                 }
                 Games.Status(gameType, Games.GameStatus.downloading);
             
-                Logger.Debug("Число файлов для закачки, " + gameType.ToString() + ". " + game_file_data_from_serversToDownload.Count.ToString());
+                Logger.Debug("Число файлов для закачки, " + gameType.ToString() + ". " + filesToDownload.Count.ToString());
                 total_size[gameType] = 0L;
                 processed_size[gameType] = 0L;
-                foreach (game_file_data_from_server data in game_file_data_from_serversToDownload)
+                foreach (game_file_data_from_server data in filesToDownload)
                 {
                     total_size[gameType] += data.zip_size;
                 }
@@ -101,9 +101,9 @@ namespace JaldeNia
                 Games.Status(gameType, Games.GameStatus.downloading);
                 Form1.chromeBrowser.ExecuteScriptAsync("setDownloadDataAmount('" + getGameLoadPercent(gameType) + "')");
                 string gamePath = Games.GamePath(gameType);
-                foreach (game_file_data_from_server game_file_data_from_server in game_file_data_from_serversToDownload)
+                foreach (game_file_data_from_server file in filesToDownload)
                 {
-                    string filePathDestination = gamePath + game_file_data_from_server.local_name;
+                    string filePathDestination = gamePath + file.local_name;
                     if (File.Exists(filePathDestination))
                     {
                         try
@@ -139,11 +139,11 @@ namespace JaldeNia
                     startGameDownloadAsyncFinallyActions(gameType, tmpDFolder);
                     return;
                 }
-                files_left[gameType] = (uint)game_file_data_from_serversToDownload.Count;
+                files_left[gameType] = (uint)filesToDownload.Count;
                 SemaphoreSlim semaphoreSlim = new SemaphoreSlim((int)Settings.Instance().MaxDownloadThreads); //how many tasks must run in parallel
 
                 ctsDownload = new CancellationTokenSource();
-                await Task.WhenAll(game_file_data_from_serversToDownload.Select(async data =>
+                await Task.WhenAll(filesToDownload.Select(async data =>
                 {
                     await semaphoreSlim.WaitAsync();
                     try
@@ -463,7 +463,7 @@ namespace JaldeNia
                 Games.Status(gameType, Games.GameStatus.needinstall);
             }
         }
-        public void changePassword(string password_old, string password_new, string paswword_confirm, string pin, string callback_function)
+        public void changePassword(string password_old, string password_new, string password_confirm, string pin, string callback_function)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), "***", "***", "***", "***", callback_function);
             Thread thread = new Thread(() =>
@@ -481,7 +481,7 @@ namespace JaldeNia
                     request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
                     request.AddParameter("password_old", password_old);
                     request.AddParameter("password_new", password_new);
-                    request.AddParameter("password_new_confirm", paswword_confirm);
+                    request.AddParameter("password_new_confirm", password_confirm);
                     request.AddParameter("pin", pin);
                     request.AddParameter("sid", Form1.global_game_server);
                     result = serverRequest.makeApiRequest(request, "");
@@ -496,7 +496,7 @@ namespace JaldeNia
             thread.Start();
         }
 
-        public void change_password_game_account(string game_account, string password_old, string password_new, string paswword_confirm, string pin, string callback_function)
+        public void change_password_game_account(string game_account, string password_old, string password_new, string password_confirm, string pin, string callback_function)
         {
             Logger.Method(MethodBase.GetCurrentMethod(), game_account, "***", "***", "***", "***", callback_function);
             Thread thread = new Thread(() =>
@@ -515,7 +515,7 @@ namespace JaldeNia
                     request.AddParameter("account", game_account);
                     request.AddParameter("password_old", password_old);
                     request.AddParameter("password_new", password_new);
-                    request.AddParameter("password_new_confirm", paswword_confirm);
+                    request.AddParameter("password_new_confirm", password_confirm);
                     request.AddParameter("pin", pin);
                     request.AddParameter("sid", Form1.global_game_server);
                     result = serverRequest.makeApiRequest(request, "");
@@ -618,22 +618,22 @@ namespace JaldeNia
                         result = fbd.ShowDialog(_form);
                     }));
 
-                    FrontendAPI.set_folder_patch js_fuunction_data = default(FrontendAPI.set_folder_patch);
+                    FrontendAPI.set_folder_patch js_function_data = default(FrontendAPI.set_folder_patch);
                     if (result == DialogResult.Cancel)
                     {
                         // user cancelled
-                        js_fuunction_data.status = "cancel";
+                        js_function_data.status = "cancel";
                     }
                     else
                     {
                         // valid folder seleect
-                        js_fuunction_data.current_path = fbd.SelectedPath;
-                        if (js_fuunction_data.current_path != null && !js_fuunction_data.current_path.EndsWith(@"\"))
+                        js_function_data.current_path = fbd.SelectedPath;
+                        if (js_function_data.current_path != null && !js_function_data.current_path.EndsWith(@"\"))
                         {
-                            js_fuunction_data.current_path += @"\";
+                            js_function_data.current_path += @"\";
                         }
                     }
-                    json = JObject.FromObject(js_fuunction_data).ToString(Formatting.None);
+                    json = JObject.FromObject(js_function_data).ToString(Formatting.None);
                 });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();

@@ -16,10 +16,10 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
                 Games.Language lang = (Games.Language)Enum.Parse(typeof(Games.Language), value, true);
 
-                Games.GameLanguage(game_, lang);
+                Games.GameLanguage(gameType, lang);
             }
             catch (Exception ex)
             {
@@ -69,8 +69,8 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
-                version = Games.Version(game_);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                version = Games.Version(gameType);
             }
             catch (Exception ex)
             {
@@ -86,8 +86,8 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
-                Games.Version(game_, version);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                Games.Version(gameType, version);
             }
             catch (Exception ex)
             {
@@ -103,8 +103,8 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
-                path = Games.DefaultGamePath(game_);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                path = Games.DefaultGamePath(gameType);
             }
             catch (Exception ex)
             {
@@ -122,16 +122,16 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
 
-                List<Games.LoginPassword> list = Games.LocalAccounts(game_);
+                List<Games.LoginPassword> list = Games.LocalAccounts(gameType);
                 if (list == null)
                     list = new List<Games.LoginPassword>();
 
                 if (!list.Exists(data => data.Login == login))
                 {
                     list.Add(new Games.LoginPassword { Login = login, Password = password, Description = description });
-                    Games.LocalAccounts(game_, list);
+                    Games.LocalAccounts(gameType, list);
 
                     result = true;
                 }
@@ -150,14 +150,14 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
 
-                List<Games.LoginPassword> list = Games.LocalAccounts(game_);
+                List<Games.LoginPassword> list = Games.LocalAccounts(gameType);
                 list.RemoveAll(data => data.Login == login);
                 if (list.Count() == 0)
                     list = null;
 
-                Games.LocalAccounts(game_, list);
+                Games.LocalAccounts(gameType, list);
             }
             catch (Exception ex)
             {
@@ -171,8 +171,8 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
-                Games.LocalAccounts(game_, null);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                Games.LocalAccounts(gameType, null);
             }
             catch (Exception ex)
             {
@@ -188,9 +188,9 @@ namespace JaldeNia
 
             try
             {
-                Games.GameType game_ = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
+                Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), game, true);
 
-                List<Games.LoginPassword> list = Games.LocalAccounts(game_);
+                List<Games.LoginPassword> list = Games.LocalAccounts(gameType);
                 if (list != null)
                 {
                     result = JsonConvert.SerializeObject(list);

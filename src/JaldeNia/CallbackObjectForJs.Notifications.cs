@@ -60,21 +60,21 @@ namespace JaldeNia
 
                         dynamic notifications = json["notifications"];
 
-                        foreach (dynamic val_notify in notifications)
+                        foreach (dynamic json_notify in notifications)
                         {
                             FrontendAPI.notify notify = new FrontendAPI.notify();
 
-                            notify.title = val_notify.title;
-                            String temp_content_html = val_notify.content_html;
+                            notify.title = json_notify.title;
+                            String temp_content_html = json_notify.content_html;
 
                             temp_content_html.Replace('"', '"');
 
                             notify.content_html = temp_content_html;
 
-                            notify.date = val_notify.date;
-                            notify.url = val_notify.url;
-                            notify.status = val_notify.status;
-                            notify.unique_id = val_notify.unique_id;
+                            notify.date = json_notify.date;
+                            notify.url = json_notify.url;
+                            notify.status = json_notify.status;
+                            notify.unique_id = json_notify.unique_id;
 
                             notify_list.Add(notify);
                         }
@@ -117,22 +117,22 @@ namespace JaldeNia
 
                         dynamic notifications = json["notifications"];
 
-                        foreach (dynamic val_notify in notifications)
+                        foreach (dynamic json_notify in notifications)
                         {
                             FrontendAPI.notify notify = new FrontendAPI.notify();
 
-                            notify.title = val_notify.title;
-                            String temp_content_html = val_notify.content_html;
+                            notify.title = json_notify.title;
+                            String temp_content_html = json_notify.content_html;
 
                             temp_content_html = temp_content_html.Replace(@"""", "\"");
                             temp_content_html = temp_content_html.Replace(@"'", @"'");
 
                             notify.content_html = temp_content_html;
 
-                            notify.date = val_notify.date;
-                            notify.url = val_notify.url;
-                            notify.status = val_notify.status;
-                            notify.unique_id = val_notify.unique_id;
+                            notify.date = json_notify.date;
+                            notify.url = json_notify.url;
+                            notify.status = json_notify.status;
+                            notify.unique_id = json_notify.unique_id;
 
                             notify_list.Add(notify);
                         }

@@ -30,20 +30,20 @@ namespace JaldeNia {
 
                     if (result != "") {
                         dynamic jsonObject = JObject.Parse(result);
-                        JaldeNia.FrontendAPI.get_current_server respond_curent_server = new JaldeNia.FrontendAPI.get_current_server();
+                        JaldeNia.FrontendAPI.get_current_server current_server = new JaldeNia.FrontendAPI.get_current_server();
                        
-                        foreach (var item in jsonObject) {
-                            foreach (var val2 in item.Value) {
-                                foreach (var val3 in val2.Value) {
-                                    if (Form1.global_game_server == (string)val3.Name) {
-                                        respond_curent_server.name = val3.Value.name;
+                        foreach (var game in jsonObject) {
+                            foreach (var chronicle in game.Value) {
+                                foreach (var server in chronicle.Value) {
+                                    if (Form1.global_game_server == (string)server.Name) {
+                                        current_server.name = server.Value.name;
                                     }
                                 }
                             }
                         }
 
-                        respond_curent_server.id = Form1.global_game_server;
-                        status = JObject.FromObject(respond_curent_server).ToString(Formatting.None);
+                        current_server.id = Form1.global_game_server;
+                        status = JObject.FromObject(current_server).ToString(Formatting.None);
                     }
 
                     Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(status) + ")");
@@ -59,7 +59,7 @@ namespace JaldeNia {
             Logger.Method(MethodBase.GetCurrentMethod(), callback_function);
 
             Thread t = new Thread(() => {
-                string register_result = "";
+                string result = "";
                 string reformatted_result = "";
 
                 // get in-game currency
@@ -68,10 +68,10 @@ namespace JaldeNia {
                 request.AddParameter("secret_key", Settings.ApiSecretKey);
                 request.AddParameter("hwid", userFunctions.getHardwareUid());
                 request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
-                register_result = serverRequest.makeApiRequest(request, "get_in_game_currency2");
+                result = serverRequest.makeApiRequest(request, "get_in_game_currency2");
 
-                if (register_result != "") {                 
-                    reformatted_result = register_result;
+                if (result != "") {                 
+                    reformatted_result = result;
                 }
 
                 Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(reformatted_result) + ")");
@@ -83,7 +83,7 @@ namespace JaldeNia {
             Logger.Method(MethodBase.GetCurrentMethod(), callback_function);
 
             Thread t = new Thread(() => {
-                string register_result = "";
+                string result = "";
 
                 // get list of servers
                 RestRequest request = new RestRequest("app/get_server_list");
@@ -91,15 +91,15 @@ namespace JaldeNia {
                 request.AddParameter("secret_key", Settings.ApiSecretKey);
                 request.AddParameter("hwid", userFunctions.getHardwareUid());
                 request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
-                register_result = serverRequest.makeApiRequest(request, "get_list_servers2");
+                result = serverRequest.makeApiRequest(request, "get_list_servers2");
 
                 // set default
-                if (register_result == "") {
-                    register_result=@"eyJsaW5lYWdlMiI6eyJyZW1hc3RlciI6eyIxMyI6eyJuYW1lIjoiTDJSOiBVbml0ZWQiLCJyYXRlIjoxLCJoaWRlIjoxLCJpY29uIjoxLCJpbWciOiJcL3RlbXBsYXRlXC9zaXRlXC92YWxoYWxsYS1hZ2VcL2ltZ1wvc2VydmVycy0yLnBuZyIsImxpbmsiOm51bGwsImNocm9uaWNsZSI6InJlbWFzdGVyIiwiZGVzY3JpcHRpb24iOiJcdTA0MTNcdTA0M2JcdTA0MzBcdTA0MzJcdTA0MzAgIiwiZGF0ZSI6IjIwMTktMDMtMDEiLCJ0aW1lIjoiMjA6MDAiLCJ0aW1lX3pvbmUiOiIrMyJ9LCIxNCI6eyJuYW1lIjoiTDJSOiBOZXciLCJyYXRlIjoxLCJoaWRlIjoxLCJpY29uIjoxLCJpbWciOiJcL3RlbXBsYXRlXC9zaXRlXC92YWxoYWxsYS1hZ2VcL2ltZ1wvc2VydmVycy0xLnBuZyIsImxpbmsiOm51bGwsImNocm9uaWNsZSI6InJlbWFzdGVyIiwiZGVzY3JpcHRpb24iOiJTdGFnZTogQS1HcmFkZSBbXHUwNDFkXHUwNDMwXHUwNDQ3XHUwNDMwXHUwNDNiXHUwNDMwXHUwNDQxXHUwNDRjIDE1IFx1MDQzY1x1MDQzMFx1MDQ0MFx1MDQ0Mlx1MDQzMCAyMDIxXSIsImRhdGUiOiIyMDIxLTAyLTI2IiwidGltZSI6IjIwOjAwIiwidGltZV96b25lIjoiKzMifX0sImd2ZSI6eyIxMDQiOnsibmFtZSI6Ikdsb3J5IFdvcmxkIC0gR3ZFIiwicmF0ZSI6MSwiaGlkZSI6MSwiaWNvbiI6MSwiaW1nIjoiXC90ZW1wbGF0ZVwvc2l0ZVwvdmFsaGFsbGEtYWdlXC9pbWdcL2dyYXBoLTMuanBnIiwibGluayI6bnVsbCwiY2hyb25pY2xlIjoiZ3ZlIiwiZGVzY3JpcHRpb24iOiJcdTA0MWVcdTA0NDJcdTA0M2FcdTA0NDBcdTA0NGJcdTA0NDJcdTA0MzhcdTA0MzUgMTQgXHUwNDNjXHUwNDMwXHUwNDRmIDIwMjEiLCJkYXRlIjoiMjAyMS0wNC0xNiIsInRpbWUiOiIyMDowMCIsInRpbWVfem9uZSI6IiszIn19fSwiZ3Rhc2EiOnsiZ3Rhc2EiOnsiMjEwIjp7Im5hbWUiOiJWYW5jZSBSUCIsInJhdGUiOm51bGwsImhpZGUiOjAsImljb24iOjEsImltZyI6IlwvdGVtcGxhdGVcL3NpdGVcL3ZhbGhhbGxhLWFnZVwvaW1nXC9zZXJ2ZXJzLTIucG5nIiwibGluayI6bnVsbCwiY2hyb25pY2xlIjoiZ3Rhc2EiLCJkZXNjcmlwdGlvbiI6IlZhbmNlIFJQIiwiZGF0ZSI6IjIyMjItMDItMjIiLCJ0aW1lIjoiMjI6MjIiLCJ0aW1lX3pvbmUiOiIrMyJ9fX19";
+                if (result == "") {
+                    result=@"eyJsaW5lYWdlMiI6eyJyZW1hc3RlciI6eyIxMyI6eyJuYW1lIjoiTDJSOiBVbml0ZWQiLCJyYXRlIjoxLCJoaWRlIjoxLCJpY29uIjoxLCJpbWciOiJcL3RlbXBsYXRlXC9zaXRlXC92YWxoYWxsYS1hZ2VcL2ltZ1wvc2VydmVycy0yLnBuZyIsImxpbmsiOm51bGwsImNocm9uaWNsZSI6InJlbWFzdGVyIiwiZGVzY3JpcHRpb24iOiJcdTA0MTNcdTA0M2JcdTA0MzBcdTA0MzJcdTA0MzAgIiwiZGF0ZSI6IjIwMTktMDMtMDEiLCJ0aW1lIjoiMjA6MDAiLCJ0aW1lX3pvbmUiOiIrMyJ9LCIxNCI6eyJuYW1lIjoiTDJSOiBOZXciLCJyYXRlIjoxLCJoaWRlIjoxLCJpY29uIjoxLCJpbWciOiJcL3RlbXBsYXRlXC9zaXRlXC92YWxoYWxsYS1hZ2VcL2ltZ1wvc2VydmVycy0xLnBuZyIsImxpbmsiOm51bGwsImNocm9uaWNsZSI6InJlbWFzdGVyIiwiZGVzY3JpcHRpb24iOiJTdGFnZTogQS1HcmFkZSBbXHUwNDFkXHUwNDMwXHUwNDQ3XHUwNDMwXHUwNDNiXHUwNDMwXHUwNDQxXHUwNDRjIDE1IFx1MDQzY1x1MDQzMFx1MDQ0MFx1MDQ0Mlx1MDQzMCAyMDIxXSIsImRhdGUiOiIyMDIxLTAyLTI2IiwidGltZSI6IjIwOjAwIiwidGltZV96b25lIjoiKzMifX0sImd2ZSI6eyIxMDQiOnsibmFtZSI6Ikdsb3J5IFdvcmxkIC0gR3ZFIiwicmF0ZSI6MSwiaGlkZSI6MSwiaWNvbiI6MSwiaW1nIjoiXC90ZW1wbGF0ZVwvc2l0ZVwvdmFsaGFsbGEtYWdlXC9pbWdcL2dyYXBoLTMuanBnIiwibGluayI6bnVsbCwiY2hyb25pY2xlIjoiZ3ZlIiwiZGVzY3JpcHRpb24iOiJcdTA0MWVcdTA0NDJcdTA0M2FcdTA0NDBcdTA0NGJcdTA0NDJcdTA0MzhcdTA0MzUgMTQgXHUwNDNjXHUwNDMwXHUwNDRmIDIwMjEiLCJkYXRlIjoiMjAyMS0wNC0xNiIsInRpbWUiOiIyMDowMCIsInRpbWVfem9uZSI6IiszIn19fSwiZ3Rhc2EiOnsiZ3Rhc2EiOnsiMjEwIjp7Im5hbWUiOiJWYW5jZSBSUCIsInJhdGUiOm51bGwsImhpZGUiOjAsImljb24iOjEsImltZyI6IlwvdGVtcGxhdGVcL3NpdGVcL3ZhbGhhbGxhLWFnZVwvaW1nXC9zZXJ2ZXJzLTIucG5nIiwibGluayI6bnVsbCwiY2hyb25pY2xlIjoiZ3Rhc2EiLCJkZXNjcmlwdGlvbiI6IlZhbmNlIFJQIiwiZGF0ZSI6IjIyMjItMDItMjIiLCJ0aW1lIjoiMjI6MjIiLCJ0aW1lX3pvbmUiOiIrMyJ9fX19";
                 }
 
-                if (register_result != "") {
-                    string reformatted_result = ToJsStringLiteral(register_result);
+                if (result != "") {
+                    string reformatted_result = ToJsStringLiteral(result);
                     Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + reformatted_result + ")");
                 }
             });
@@ -110,7 +110,7 @@ namespace JaldeNia {
             Logger.Method(MethodBase.GetCurrentMethod(), game, game_account, callback_function);
 
             Thread t = new Thread(() => {
-                string register_result = "";
+                string result = "";
 
                 RestRequest request = new RestRequest("app/refresh_accounts");
                 request.AddCookie("session_id", Settings.Instance().SessionId);
@@ -121,8 +121,8 @@ namespace JaldeNia {
                 request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
                 request.AddParameter("temp", "");
                 request.AddParameter("sid", Form1.global_game_server);
-                register_result = serverRequest.makeApiRequest(request, game+ "char_accounts");
-                Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + ToJsStringLiteral(register_result) + ")");
+                result = serverRequest.makeApiRequest(request, game+ "char_accounts");
+                Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + ToJsStringLiteral(result) + ")");
             });
             t.Start();
         }
@@ -142,7 +142,7 @@ namespace JaldeNia {
                     password = Form1.master_account_password;
                 }
 
-                string register_result = "";
+                string result = "";
 
                 RestRequest request = new RestRequest("app/create_game_account");
                 request.AddCookie("id_mw", Settings.Instance().SessionId);               
@@ -154,10 +154,10 @@ namespace JaldeNia {
                 request.AddParameter("login", login);
                 request.AddParameter("password", password);
                 request.AddParameter("sid", Form1.global_game_server);
-                register_result = serverRequest.makeApiRequest(request, "");
+                result = serverRequest.makeApiRequest(request, "");
                 send_ga("create_game_account_"+ game, "");
 
-                Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + ToJsStringLiteral(register_result) + ")");
+                Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + ToJsStringLiteral(result) + ")");
             });
             t.Start();
         }
@@ -166,7 +166,7 @@ namespace JaldeNia {
             Logger.Method(MethodBase.GetCurrentMethod(), game, callback_function);
 
             Thread t = new Thread(() => {
-                string register_result = "";
+                string result = "";
 
                 RestRequest request = new RestRequest("app/get_server_list");
 
@@ -176,8 +176,8 @@ namespace JaldeNia {
                 request.AddParameter("secret_key", Settings.ApiSecretKey);
                 request.AddParameter("hwid", userFunctions.getHardwareUid());
                 request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
-                register_result = serverRequest.makeApiRequest(request, "game_servers_list3");
-                Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(register_result) + ")");
+                result = serverRequest.makeApiRequest(request, "game_servers_list3");
+                Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(result) + ")");
             });
             t.Start();
         }
@@ -186,7 +186,7 @@ namespace JaldeNia {
             Logger.Method(MethodBase.GetCurrentMethod(), callback_function);
 
             Thread t = new Thread(() => {
-                string register_result = "";
+                string result = "";
 
                 RestRequest request = new RestRequest("app/refresh_balance");
 
@@ -198,13 +198,13 @@ namespace JaldeNia {
                 request.AddParameter("temp", "");
                 request.AddParameter("sid", Form1.global_game_server);
                 request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
-                register_result = serverRequest.makeApiRequest(request, "");
+                result = serverRequest.makeApiRequest(request, "");
 
-                if (register_result == "") {
-                    register_result = "{\"status\": \"offline\"}";
+                if (result == "") {
+                    result = "{\"status\": \"offline\"}";
                 }
 
-                Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + ToJsStringLiteral(register_result) + ")");
+                Form1.chromeBrowser.ExecuteScriptAsync(callback_function+"(" + ToJsStringLiteral(result) + ")");
             });
             t.Start();
         }

@@ -41,7 +41,7 @@ namespace JaldeNia {
                 try {
                     Games.GameType gameType = (Games.GameType)Enum.Parse(typeof(Games.GameType), gameName, true);
 
-                    double ReturnValue = 0;
+                    double gameSize = 0;
 
                     JObject responseFromServerJson = JObject.Parse(serverRequest.makeRequest((JObject.FromObject(new serverRequest.list_game_files_request() { game = gameType.ToString(), version = "0", mode = "get_files", is_release = 0, hwid = userFunctions.getHardwareUid() })).ToString(Formatting.None), serverRequest.get_game_update, gameType.ToString() + "_list_of_files"));
 
@@ -51,10 +51,10 @@ namespace JaldeNia {
 
                     dynamic filesArray = responseFromServerJson["result_json_files_arr"];
                     foreach (var file in filesArray) {
-                        ReturnValue += Convert.ToInt32((string)file.size);
+                        gameSize += Convert.ToInt32((string)file.size);
                     }
 
-                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + ReturnValue.ToString() + "')");
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + gameSize.ToString() + "')");
 
                 } catch (Exception exception) {
                     Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), exception);
@@ -293,7 +293,7 @@ namespace JaldeNia {
             Logger.Method(System.Reflection.MethodBase.GetCurrentMethod(), server, callback_function, game);
             Form1.global_game_server = server;
 
-            Thread MainThreadLauncherUpdate = new Thread(delegate () {
+            Thread thread = new Thread(delegate () {
                 try {
                     var request = new RestRequest("app/server_change");
                     request.AddCookie("session_id", Settings.Instance().SessionId);
@@ -310,7 +310,7 @@ namespace JaldeNia {
                     Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), ex);
                 }
             });
-            MainThreadLauncherUpdate.Start();
+            thread.Start();
         }
     }
 }

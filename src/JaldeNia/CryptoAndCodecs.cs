@@ -28,7 +28,7 @@ namespace JaldeNia
 			}
 			return checkSum;
 		}
-		public static char TopSecret(char character, ushort secretKey)
+		public static char EncodeDecrypt(char character, ushort secretKey)
 		{
 			Logger.Method(MethodBase.GetCurrentMethod(),
 				character);
