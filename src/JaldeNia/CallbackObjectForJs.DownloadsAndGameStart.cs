@@ -140,7 +140,7 @@ namespace JaldeNia
                     return;
                 }
                 files_left[gameType] = (uint)filesToDownload.Count;
-                SemaphoreSlim semaphoreSlim = new SemaphoreSlim((int)Settings.Instance().MaxDownloadThreads); //how many tasks must run in parallel
+                SemaphoreSlim semaphoreSlim = new SemaphoreSlim(Settings.Instance().MaxDownloadThreads); //how many tasks must run in parallel
 
                 ctsDownload = new CancellationTokenSource();
                 await Task.WhenAll(filesToDownload.Select(async data =>

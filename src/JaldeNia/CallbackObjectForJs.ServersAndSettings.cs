@@ -60,7 +60,6 @@ namespace JaldeNia {
 
             Thread t = new Thread(() => {
                 string result = "";
-                string reformatted_result = "";
 
                 // get in-game currency
                 RestRequest request = new RestRequest("app/get_in_game_currency");
@@ -70,11 +69,7 @@ namespace JaldeNia {
                 request.AddCookie("mw_lang", Settings.Instance().Lang.ToString());
                 result = serverRequest.makeApiRequest(request, "get_in_game_currency2");
 
-                if (result != "") {                 
-                    reformatted_result = result;
-                }
-
-                Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(reformatted_result) + ")");
+                Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral(result) + ")");
             });
             t.Start();
         }

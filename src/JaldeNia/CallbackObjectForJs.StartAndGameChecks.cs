@@ -147,7 +147,7 @@ namespace JaldeNia {
                 if (!Form1.chromeBrowser.Address.Contains("auth.html")) {
                     if (userFunctions.detectWebCompanion()) {
                         try {
-                            if ((Int32)Settings.Instance().Lang == 0) {
+                            if (Settings.Instance().Lang == Settings.Language.ru) {
                                 Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('На вашем компьютере обнаружен установленный Lavasoft Web Companion. Данное программное обеспечение классифицируется как потенциально опасное для вашего компьютера, а также может вызвать проблемы в работе лаунчера. Настоятельно рекомендуем вам удалить его и перезапустить лаунчер.')");
                             } else {
                                 Form1.chromeBrowser.ExecuteScriptAsync("backendModal.showBackendMessage('Lavasoft Web Companion installed on your computer.This software has been classified as potentially harmful to your computer and may also cause problems with the launcher.We strongly recommend that you uninstall it and restart the launcher.')");
