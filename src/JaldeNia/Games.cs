@@ -446,6 +446,7 @@ namespace JaldeNia
             catch (Exception e)
             {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);
+                throw;
             }
         }
 
@@ -477,7 +478,7 @@ namespace JaldeNia
                 if (null != buf)
                 {
                     // mysql_escape_string on server side may pad string with zeros, so we have to delete it
-                    if (buf.IndexOf('\0') > 0)
+                    if (buf.IndexOf('\0') >= 0)
                     {
                         buf = buf.Substring(0, buf.IndexOf('\0'));
                     }

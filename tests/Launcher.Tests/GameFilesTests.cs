@@ -290,6 +290,13 @@ namespace Launcher.Tests
             Assert.Equal("-windowed account=hero password=pw proxy=proxy-1", File.ReadAllText(system + "args.txt").Trim());
             Assert.Equal(runs + 1, GameAccountHistories.Instance().getAll(Games.GameType.l2rOld).Single(h => h.GameAccount == "hero").RunGameCount);
             launcher.Form.Form1ShowInTaskbar = true;
+
+            // a client that can't be started counts no run and leaves the launcher in sight
+            File.Delete(system + "l2.exe");
+            launcher.Call("startGame", "l2rOld", "hero", "pw");
+            System.Threading.Thread.Sleep(2000);
+            Assert.True(launcher.Form.ShowInTaskbar);
+            Assert.Equal(runs + 1, GameAccountHistories.Instance().getAll(Games.GameType.l2rOld).Single(h => h.GameAccount == "hero").RunGameCount);
             launcher.Call("setGameStartAction", "minimize");
         }
 
@@ -303,6 +310,13 @@ namespace Launcher.Tests
             LauncherFixture.WaitFor(() => File.Exists(system + "args.txt"));
             Assert.Equal("-ini=L2L.ini account=hero password=from-server", File.ReadAllText(system + "args.txt").Trim());
             Assert.Equal(L2Ini.Essence, File.ReadAllText(system + "L2L.ini").Trim());
+
+            // a password the server padded with zeros alone is no password
+            launcher.Serve("app/get_account_password.json", "{\"password\":\"\\u0000\\u0000\\u0000\"}");
+            File.Delete(system + "args.txt");
+            launcher.Call("startGame", "Essence", "hero", "", "proxy-1");
+            LauncherFixture.WaitFor(() => File.Exists(system + "args.txt"));
+            Assert.Equal("-ini=L2L.ini", File.ReadAllText(system + "args.txt").Trim());
         }
 
         [Fact]
