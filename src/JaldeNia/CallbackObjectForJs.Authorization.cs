@@ -23,6 +23,7 @@ namespace JaldeNia
             {
 				String local_email = email;
 				String local_password = password;
+				String answerToJs = "";
 				try
                 {
 					Logger.Debug("запуск авторизации");
@@ -54,7 +55,6 @@ namespace JaldeNia
 						//чистим от одинарных кавычек
 						api_response = api_response.Replace("'", "");
 
-						String answerToJs = "";
 						if (api_response == "")
 						{
 							answerToJs = "{\"text\":\"bad.internet.connection\",\"input\":null,\"status\":\"error\"}";
@@ -168,6 +168,10 @@ namespace JaldeNia
 					{
 						//отправляем ответ в веб-интерфейс
 						Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + saved_api_response + "')");
+					}
+					else if (answerToJs == "")
+					{
+						Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('{\"text\":\"bad.internet.connection\",\"input\":null,\"status\":\"error\"}')");
 					}
 				}
 

@@ -90,6 +90,7 @@ namespace JaldeNia
                     answer.status = "error";
                 }
 
+                string game_status = answer.status;
                 answer.status = "success";
                 answer.game = "all";
 
@@ -143,6 +144,7 @@ namespace JaldeNia
                 catch (Exception e)
                 {
                     Logger.Exception(MethodInfo.GetCurrentMethod(), e);
+                    answer.status = "error";
                 }
 
                 List<FrontendAPI.notify> notify_ordered = notify_list.OrderBy(o => o.date).ToList();
@@ -151,6 +153,7 @@ namespace JaldeNia
                 string answer_json_all = JObject.FromObject(answer).ToString(Newtonsoft.Json.Formatting.None);
 
                 answer.all_notifications = empty_list;
+                answer.status = game_status;
 
                 string answer_json = JObject.FromObject(answer).ToString(Newtonsoft.Json.Formatting.None);
 

@@ -50,6 +50,7 @@ namespace JaldeNia {
                  
                 } catch (Exception e) {
                     Logger.Exception(MethodBase.GetCurrentMethod(), e, result);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "(" + ToJsStringLiteral("") + ")");
                 }
             });
             t.Start();               

@@ -51,13 +51,14 @@ namespace JaldeNia {
 
                     dynamic filesArray = responseFromServerJson["result_json_files_arr"];
                     foreach (var file in filesArray) {
-                        gameSize += Convert.ToInt32((string)file.size);
+                        gameSize += Convert.ToInt64((string)file.size);
                     }
 
                     Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('" + gameSize.ToString() + "')");
 
                 } catch (Exception exception) {
                     Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), exception);
+                    Form1.chromeBrowser.ExecuteScriptAsync(callback_function + "('')");
                 }
             });
             myThread.Start();
@@ -106,7 +107,7 @@ namespace JaldeNia {
                 "hwid=" + userFunctions.getHardwareUid() + "&" +
                 "version=" + Form1.current_version_launcher.ToString();
                 if (email != "") {
-                    ga_request = ga_request + "&el=" + email;
+                    ga_request = ga_request + "&el=" + Uri.EscapeDataString(email);
                 }
 
                 try {
@@ -123,11 +124,12 @@ namespace JaldeNia {
                     using (var stream = httpWebRequest.GetRequestStream()) {
                         stream.Write(bytes, 0, bytes.Length);
                     }
-                    var response = (HttpWebResponse)httpWebRequest.GetResponse();
-
-                    var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    responseString = "";
-                    Logger.Debug("Получаем ответ от google аналитики, " + responseString);
+                    using (var response = (HttpWebResponse)httpWebRequest.GetResponse())
+                    using (var reader = new StreamReader(response.GetResponseStream())) {
+                        var responseString = reader.ReadToEnd();
+                        responseString = "";
+                        Logger.Debug("Получаем ответ от google аналитики, " + responseString);
+                    }
                 } catch (Exception ex) {
                     Logger.Exception(System.Reflection.MethodBase.GetCurrentMethod(), ex);
                 }

@@ -105,6 +105,14 @@ namespace Launcher.Tests
 
             launcher.Call("getGameSize", "RemasteredNew", "onSize");
             Assert.Equal("script: onSize('" + (12 + Zipped.Length) + "')", launcher.Script("onSize"));
+
+            launcher.Serve("api/game_update.Essence.json", "{\"result_json_files_arr\":[{\"size\":\"3000000000\"},{\"size\":\"5\"}]}");
+            launcher.Call("getGameSize", "Essence", "onBigSize");
+            Assert.Equal("script: onBigSize('3000000005')", launcher.Script("onBigSize"));
+
+            launcher.Serve("api/game_update.Essence.json", "<html>");
+            launcher.Call("getGameSize", "Essence", "onNoSize");
+            Assert.Equal("script: onNoSize('')", launcher.Script("onNoSize"));
         }
 
         [Fact]

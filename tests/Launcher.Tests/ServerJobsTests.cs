@@ -44,6 +44,10 @@ namespace Launcher.Tests
             launcher.Call("authorization", "a@b.c", "secret", false, "onLoginUnsaved");
             launcher.Script("onLoginUnsaved");
             LauncherFixture.WaitFor(() => (string)SavedCredentials()["email"] == "");
+
+            launcher.Serve("app/signin.json", "<html>");
+            launcher.Call("authorization", "a@b.c", "secret", false, "onLoginGarbled");
+            Assert.Equal("error", (string)LauncherFixture.Answer(launcher.Script("onLoginGarbled"))["status"]);
         }
 
         [Fact]
@@ -93,6 +97,19 @@ namespace Launcher.Tests
             var answer = (JArray)LauncherFixture.Answer(launcher.Script("onNotify"));
             Assert.Empty(answer[0]["l2rOld"]["all_notifications"]);
             Assert.Equal(new[] { "early", "late" }, answer[1]["all"]["all_notifications"].Select(n => (string)n["title"]));
+
+            // a request that fails is told as such, beside the other one
+            launcher.Serve("api/notifications.Essence.json", "<html>");
+            launcher.Call("getNotifications", "Essence", "ru", "onNotifyFailed");
+            answer = (JArray)LauncherFixture.Answer(launcher.Script("onNotifyFailed"));
+            Assert.Equal("error", (string)answer[0]["Essence"]["status"]);
+            Assert.Equal("success", (string)answer[1]["all"]["status"]);
+
+            launcher.Serve("api/notifications.all.json", "<html>");
+            launcher.Call("getNotifications", "l2rOld", "ru", "onAllFailed");
+            answer = (JArray)LauncherFixture.Answer(launcher.Script("onAllFailed"));
+            Assert.Equal("success", (string)answer[0]["l2rOld"]["status"]);
+            Assert.Equal("error", (string)answer[1]["all"]["status"]);
         }
 
         [Fact]
@@ -174,6 +191,10 @@ namespace Launcher.Tests
             var current = LauncherFixture.Answer(launcher.Script("onCurrentServer"));
             Assert.Equal("14", (string)current["id"]);
             Assert.Equal("L2R: New", (string)current["name"]);
+
+            launcher.Serve("app/get_server_list.json", "<html>");
+            launcher.Call("getCurrentServer", "onNoServer");
+            Assert.Equal("script: onNoServer('')", launcher.Script("onNoServer"));
         }
 
         [Fact]
