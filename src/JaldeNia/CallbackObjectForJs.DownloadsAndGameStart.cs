@@ -198,13 +198,16 @@ namespace JaldeNia
                 client = new HttpClientDownloadWithProgress(downloadUrl, destinationFilePath);
                 client.ProgressChanged += (long totalFileSize, long totalBytesDownloaded, double progressPercentage, ref bool isNeedToAbort) =>
                 {
-                    if (data.already_downloaded <= 0)
+                    lock (processed_size)
                     {
-                        processed_size[gameType] += totalBytesDownloaded;
-                    }
-                    else
-                    {
-                        processed_size[gameType] += totalBytesDownloaded - data.already_downloaded;
+                        if (data.already_downloaded <= 0)
+                        {
+                            processed_size[gameType] += totalBytesDownloaded;
+                        }
+                        else
+                        {
+                            processed_size[gameType] += totalBytesDownloaded - data.already_downloaded;
+                        }
                     }
                     data.already_downloaded = totalBytesDownloaded;
                 };
@@ -214,7 +217,7 @@ namespace JaldeNia
                 if (data.already_downloaded == 0)
                 {
                     data.already_downloaded = data.zip_size;
-                    processed_size[gameType] += data.already_downloaded;
+                    lock (processed_size) processed_size[gameType] += data.already_downloaded;
                 }
 
                 Logger.Debug("Downloaded: " + data.local_name);
@@ -301,7 +304,7 @@ namespace JaldeNia
             catch (Exception ex)
             {
                 JaldeNia.Logger.Exception(MethodBase.GetCurrentMethod(), ex);
-                processed_size[gameType] -= data.already_downloaded;
+                lock (processed_size) processed_size[gameType] -= data.already_downloaded;
                 return false;
             }
         }

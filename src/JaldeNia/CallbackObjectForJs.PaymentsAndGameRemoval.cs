@@ -64,7 +64,7 @@ namespace JaldeNia
                                         (string) param.Value + "'>";
 
                         html +=
-                            "</form><script>setTimeout(document.getElementById('redirect_form').submit(),200)</script>";
+                            "</form><script>setTimeout(function() {document.getElementById('redirect_form').submit()},200)</script>";
 
                         Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @"\temp\");
                         File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"\temp\htm_redirect.html", html);
@@ -145,14 +145,12 @@ namespace JaldeNia
                         File.SetAttributes(file_info.FullName, FileAttributes.Normal);
                         file_info.Delete();
                     }
-
-                    if (file_info.Name.Contains("$"))
+                    else if (file_info.Name.Contains("$"))
                     {
                         File.SetAttributes(file_info.FullName, FileAttributes.Normal);
                         file_info.Delete();
                     }
-
-                    if (file_info.Name.Contains("~"))
+                    else if (file_info.Name.Contains("~"))
                     {
                         File.SetAttributes(file_info.FullName, FileAttributes.Normal);
                         file_info.Delete();
@@ -237,9 +235,8 @@ namespace JaldeNia
                     }
                 });
 
-                thread.Start();
-
                 Games.Status(gameType, Games.GameStatus.deleting);
+                thread.Start();
             } catch (Exception e)
             {
                 Logger.Exception(MethodBase.GetCurrentMethod(), e);
@@ -256,8 +253,8 @@ namespace JaldeNia
         {
             Logger.Method(MethodBase.GetCurrentMethod(), game);
 
-            var content =
-                File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"\content-templates\" + game + "-content.txt");
+            var template = AppDomain.CurrentDomain.BaseDirectory + @"\content-templates\" + game + "-content.txt";
+            var content = File.Exists(template) ? File.ReadAllText(template) : "";
 
             if (content == "")
                 content =

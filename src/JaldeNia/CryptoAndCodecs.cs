@@ -13,20 +13,22 @@ namespace JaldeNia
 		{
 			Logger.Method(MethodBase.GetCurrentMethod(),
 				path);
-			var fs = System.IO.File.OpenRead(path);
-			var md5 = new MD5CryptoServiceProvider();
-			var fileData = new byte[fs.Length];
-			fs.Read(fileData, 0, (int)fs.Length);
-			var checkSum = BitConverter.ToString(md5.ComputeHash(fileData)).Replace("-", string.Empty);
-			try
+			using (var fs = System.IO.File.OpenRead(path))
+			using (var md5 = new MD5CryptoServiceProvider())
 			{
-				fs.Close();
+				var fileData = new byte[fs.Length];
+				fs.Read(fileData, 0, (int)fs.Length);
+				var checkSum = BitConverter.ToString(md5.ComputeHash(fileData)).Replace("-", string.Empty);
+				try
+				{
+					fs.Close();
+				}
+				catch (Exception x)
+				{
+					Logger.Exception(MethodBase.GetCurrentMethod(), x);
+				}
+				return checkSum;
 			}
-			catch (Exception x)
-			{
-				Logger.Exception(MethodBase.GetCurrentMethod(), x);
-			}
-			return checkSum;
 		}
 		public static char EncodeDecrypt(char character, ushort secretKey)
 		{

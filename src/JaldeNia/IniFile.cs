@@ -16,7 +16,7 @@ namespace JaldeNia
 
     public IniFile(string IniPath = null)
     {
-      Path = new FileInfo(IniPath).FullName;
+      Path = new FileInfo(IniPath ?? System.Reflection.Assembly.GetExecutingAssembly().GetName().Name + ".ini").FullName;
     }
 
     public string Read(string Key, string Section = null)

@@ -166,6 +166,7 @@ namespace Launcher.Tests
         public void AGameWithoutItsOwnContentBlockGetsTheDefault()
         {
             Assert.Equal("<div class=\"game-content\"></div>", launcher.Call("getGameContentBlock", "Essence").Trim());
+            Assert.Equal("<div class=\"game-content\"></div>", launcher.Call("getGameContentBlock", "gtasa").Trim());
         }
 
         [Fact]
